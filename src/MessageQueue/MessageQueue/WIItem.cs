@@ -1,0 +1,65 @@
+namespace mxLaserDevice
+{
+    public class WIItem
+    {
+        private object[] _value;
+        private int _id;
+        private string _unit;
+
+        public int Id
+        {
+            get { return _id; }
+            set { _id = value; }
+        }
+
+        public object[] Value
+        {
+            get { return _value; }
+            set { _value = value; }
+        }
+
+        public string Unit
+        {
+            get { return _unit; }
+            set { _unit = value; }
+        }
+
+        public bool IsDeviceIdentification
+        {
+            get { return (_id == 13); }
+        }
+
+        public bool IsDeviceType
+        {
+            get { return (System.Array.IndexOf(new int[] { 12, 13, 14, 15 }, _id) != -1); }
+        }
+
+        public bool IsData
+        {
+            get { return (System.Array.IndexOf(new int[] { 22, 31, 40 }, _id) != -1); }
+        }
+
+        public bool IsKeyCode
+        {
+            get { return (System.Array.IndexOf(new int[] { 5000, 5001 }, _id) != -1); }
+        }
+
+        public WIItem()
+        {
+            this.Id = -1;
+            this.Value = null;
+        }
+
+        public WIItem(int id)
+        {
+            this.Id = id;
+            this.Value = null;
+        }
+
+        public WIItem(int id, object[] value)
+        {
+            this.Id = id;
+            this.Value = value;
+        }
+    }
+}
