@@ -56,3 +56,11 @@ namespace mxLaserDevice {
 		MITMProtectionNotDefined = 0xff // don't use this | with other values.
 	}
 }
+
+namespace mxLaserDevice {
+	internal static class MSBluetoothStack
+	{
+		// Serial Port profile (SPP) service class
+		public static readonly System.Guid SerialPortServiceClass_UUID = new System.Guid("00001101-0000-1000-8000-00805F9B34FB");
+	}
+}

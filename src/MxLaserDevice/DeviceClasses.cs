@@ -291,6 +291,16 @@ namespace mxLaserDevice {
         public static string cmdCFB = "cfb";
     } // Commands.
 
+    public class Disto {
+        /// <summary>
+        /// Indexes into the value of WI 13 (device identification), as ParseData builds it.
+        /// </summary>
+        public enum DistoIdentity {
+            NAME = 0,
+            TYPE = 1
+        }
+    } // Disto.
+
 	#endregion
 
 }

@@ -56,7 +56,7 @@ namespace mxLaserDevice
             this.Value = null;
         }
 
-        public WIItem(int id, object[] value)
+        public WIItem(int id, params object[] value)
         {
             this.Id = id;
             this.Value = value;
