@@ -347,7 +347,7 @@ namespace mxLaserDevice
 
 			// send connect command
 			SendCommand(Disto3DCommands.cmdConnect);
-			Thread.Sleep(3000);
+			Thread.Sleep(4000);
 		}
 
 		/// <summary>
@@ -461,10 +461,6 @@ namespace mxLaserDevice
 
 		public void Dispose()
 		{
-			//Thread einfach beenden
-			if (_sendthread != null)
-				_sendthread.Abort();
-
 			if (_port != null)
 			{
 				_port.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(OnDataReceived);
@@ -472,6 +468,10 @@ namespace mxLaserDevice
 				_port.PinChanged -= new System.IO.Ports.SerialPinChangedEventHandler(OnPinChanged);
 				if (_port.IsOpen) _port.Close();
 			}
+
+			//Thread einfach beenden
+			if (_sendthread != null)
+				_sendthread.Abort();
 		}
 
 		#endregion IDisposable-Implementierung
