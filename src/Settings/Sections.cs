@@ -12,7 +12,7 @@ namespace mxLaserSettings
             get { return (T)BaseGet(index); }
         }
 
-        public T this[string key]
+        public new T this[string key]
         {
             get { return (T)BaseGet(key); }
         }
