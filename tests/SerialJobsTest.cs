@@ -272,7 +272,8 @@ namespace mxLaserDevice.Tests
         [Fact]
         public void MonitorsWithN00NEachRound()
         {
-            KeyValueConfigurationElementValue monitorSleep = new KeyValueConfigurationElementValue("monitor_sleep", "1000");
+            string monitorSleep = Settings.Base.Base["monitor_sleep"].Value;
+            Settings.Base.Base["monitor_sleep"].Value = "1000";
             using (StandIn standIn = new StandIn(StandIn.PortA, "--type", "0002"))
             using (Rig rig = new Rig())
             {
@@ -294,27 +295,9 @@ namespace mxLaserDevice.Tests
                 }
                 finally
                 {
-                    monitorSleep.Dispose();
+                    Settings.Base.Base["monitor_sleep"].Value = monitorSleep;
                 }
             }
-        }
-    }
-
-    // sets a base setting for a while
-    sealed class KeyValueConfigurationElementValue : System.IDisposable
-    {
-        readonly string key, old;
-
-        public KeyValueConfigurationElementValue(string key, string value)
-        {
-            this.key = key;
-            old = Settings.Base.Base[key].Value;
-            Settings.Base.Base[key].Value = value;
-        }
-
-        public void Dispose()
-        {
-            Settings.Base.Base[key].Value = old;
         }
     }
 }
