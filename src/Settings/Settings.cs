@@ -13,7 +13,7 @@ namespace mxLaserSettings
     /// </summary>
     public static class Settings
     {
-        public const string FileName = "Default.config";
+        private const string FileName = "Default.config";
 
         private static Configuration _configuration;
         private static readonly object _configurationLock = new object();
