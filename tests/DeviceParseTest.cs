@@ -13,7 +13,7 @@ namespace mxLaserDevice.Tests
             Assert.Single(items);
             Assert.Equal(31, items[0].Id);
             Assert.Equal("01", items[0].Unit);
-            Assert.Equal("00012345", items[0].Value[0]);
+            Assert.Equal("+00012345", items[0].Value[0]);
             Assert.True(items[0].IsData);
         }
 
@@ -34,7 +34,17 @@ namespace mxLaserDevice.Tests
 
             Assert.Equal(5001, item.Id);
             Assert.True(item.IsKeyCode);
-            Assert.Equal("00000007", item.Value[0]);
+            Assert.Equal("+00000007", item.Value[0]);
+        }
+
+        [Fact]
+        public void EachWordKeepsItsOwnSignedValue()
+        {
+            WIItem[] items = DeviceParse.ParseData("31..00+00001234 40..00-00000050");
+
+            Assert.Equal(new[] { 31, 40 }, new[] { items[0].Id, items[1].Id });
+            Assert.Equal("+00001234", items[0].Value[0]);
+            Assert.Equal("-00000050", items[1].Value[0]);
         }
 
         [Fact]

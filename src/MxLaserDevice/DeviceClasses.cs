@@ -74,21 +74,21 @@ namespace mxLaserDevice {
 
                     switch( wi.Id ) {
                         case Commands.cmdSerialNumberId: // 12
-                            o = new object[] { s.Substring(7,8) }; // serial number.
+                            o = new object[] { p.Substring(7,8) }; // serial number.
                             break;
                         case Commands.cmdIdentificationId: // 13
-                            o = new object[] { DeviceType(s.Substring(7,4)), s.Substring(7,4), s.Substring(11,4) }; // device identification, numeric identification, software version.
+                            o = new object[] { DeviceType(p.Substring(7,4)), p.Substring(7,4), p.Substring(11,4) }; // device identification, numeric identification, software version.
                             break;
                         case Commands.cmdBorderNumberRevisionId: // 14
-                            o = new object[] { s.Substring(7,6), s.Substring(13,2)  }; // border identification, border revision.
+                            o = new object[] { p.Substring(7,6), p.Substring(13,2)  }; // border identification, border revision.
                             break;
                         case Commands.cmdDateOfProductionId: // 15
-                            o = new object[] { s.Substring(7,8) }; // date of productin.
+                            o = new object[] { p.Substring(7,8) }; // date of productin.
                             break;
 
 						case Commands.cmdDistanceId: // 31
-							unit = s.Substring(4,2);
-							o = new object[] {s.Substring(7,8) }; // distance.
+							unit = p.Substring(4,2);
+							o = new object[] {p.Substring(6,9) }; // distance.
                             break;
                         case Commands.cmdInclinationId: // 22
                         case Commands.cmdTemperatureId: // 40
@@ -102,7 +102,7 @@ namespace mxLaserDevice {
                         case 4003:
 						case Commands.cmdKeyCodeId: // 5000
 						case Commands.cmdKeyCode2ndLayerId: // 5001
-                            o = new object[] { s.Substring(7,8) }; // measured value or key code.
+                            o = new object[] { p.Substring(6,9) }; // measured value or key code.
                             break;
 
 						default: //pass to client
