@@ -661,9 +661,10 @@ namespace mxLaserDevice
 
         private Thread monitorThread;
         DeviceSendThread sendThread;
+        private object sendLock = new object();
         public void Send(SerialPort p, PortCommand[] cmd)
         {
-            lock ("DeviceSend_" + p.PortName)
+            lock (sendLock)
             {
                 if (sendThread == null)
                     sendThread = new DeviceSendThread();
@@ -673,7 +674,7 @@ namespace mxLaserDevice
 
         public void Send(SerialPort p, List<PortCommand> cmd)
         {
-            lock ("DeviceSend_" + p.PortName)
+            lock (sendLock)
             {
                 if (sendThread == null)
                     sendThread = new DeviceSendThread();
@@ -683,7 +684,7 @@ namespace mxLaserDevice
 
         public void Send(PortCommand[] cmd)
         {
-            lock ("DeviceSend_" + PortName)
+            lock (sendLock)
             {
                 if (Port.Port != null && Port.Port.IsOpen)
                 {
@@ -696,7 +697,7 @@ namespace mxLaserDevice
 
         public void Send(List<PortCommand> cmd)
         {
-            lock ("DeviceSend_" + PortName)
+            lock (sendLock)
             {
                 if (Port.Port != null && Port.Port.IsOpen)
                 {
@@ -709,7 +710,7 @@ namespace mxLaserDevice
 
         public void ClearSend(SerialPort p)
         {
-            lock ("ClearSend_" + p.PortName)
+            lock (sendLock)
             {
                 if (sendThread == null)
                     sendThread = new DeviceSendThread();

@@ -48,6 +48,7 @@ namespace mxLaserDevice.Tests
             try
             {
                 resources.load(file);
+                using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } // load has let go of the file
             }
             finally
             {

@@ -45,6 +45,9 @@ namespace mxLaserDevice.Tests
                 device.EnableSendKey = true;
                 device.CanSendKey = false;
                 device.onData(this, new DataEventArgs(22, "00000200", "00", new Dictionary<string, string> { { "device_port", "COM1" } }));
+                device.Abort(); // the key-send thread ends; the next one keeps CanSendKey false
+                Thread.Sleep(1000);
+                device.onData(this, new DataEventArgs(22, "00000300", "00", new Dictionary<string, string> { { "device_port", "COM1" } }));
                 Thread.Sleep(2000);
                 Assert.Equal("12.34\n", Typed(box));
             }

@@ -63,6 +63,7 @@ namespace mxLaserDevice.Tests
 
                 item.Toggle();
                 Assert.False(item.IsOpen);
+                item.Port.Dispose(); // a closed port is disposed without an error
             }
         }
 
@@ -128,6 +129,12 @@ namespace mxLaserDevice.Tests
                 Assert.True(Wait.Until(() => rig.Temperatures.Count == 1));
                 Assert.Equal(21.5, rig.Temperatures.Single().Value, 6);
                 Assert.Equal("21.5", rig.Temperatures.Single().Param["device_value"]);
+
+                // data of no measurement kind goes to onData's handlers once more, with time and date
+                DataEventArgs raw = null;
+                rig.Device.onData += (sender, e) => raw = e;
+                rig.Device.onData(this, new DataEventArgs(51, "+00000007", "00", new System.Collections.Generic.Dictionary<string, string> { { "device_port", StandIn.PortA } }));
+                Assert.True(raw.Param.ContainsKey("time") && raw.Param.ContainsKey("date"));
             }
         }
 

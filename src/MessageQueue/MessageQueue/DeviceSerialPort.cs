@@ -40,8 +40,11 @@ namespace mxLaserDevice
 
         public void Dispose()
         {
-            _port.DiscardInBuffer();
-            _port.DiscardOutBuffer();
+            if (_port.IsOpen)
+            {
+                _port.DiscardInBuffer();
+                _port.DiscardOutBuffer();
+            }
             _port.Dispose();
         }
     }

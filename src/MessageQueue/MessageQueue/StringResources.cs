@@ -110,6 +110,7 @@ namespace mxLaserDevice
                         line++;
                     }
                 }
+                stream.Close();
             }
         }
 

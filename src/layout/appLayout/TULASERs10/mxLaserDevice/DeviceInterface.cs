@@ -190,7 +190,9 @@ namespace mxLaserDevice
 
 		private void InvokeData(Object sender, DataEventArgs e)
 		{
-			if (onData != null)
+			// onData's other handlers: OnData itself would fire it again without end
+			DataEventHandler handlers = onData - new DataEventHandler(this.OnData);
+			if (handlers != null)
 			{
 				// fire onData event
 				DataEventArgs args = new DataEventArgs(e);
@@ -201,14 +203,23 @@ namespace mxLaserDevice
 				if (!args.Param.ContainsKey("date"))
 					args.Param.Add("date", mxLaserSettings.SystemSettings.Date);
 
-				onData(sender, args);
+				handlers(sender, args);
 			}
 		}
 
 		private void InvokeKeySend(double value, Dictionary<string, string> param)
 		{
 			if (this.keysendThread == null || !keysendThread.IsAlive)
+			{
+				// the new thread keeps the ended one's CanSendKey and EnableSendKey
+				KeySendThread ended = this.keysendThread;
 				this.keysendThread = new KeySendThread();
+				if (ended != null)
+				{
+					this.keysendThread.CanSendKey = ended.CanSendKey;
+					this.keysendThread.EnableSendKey = ended.EnableSendKey;
+				}
+			}
 
 			// Dieser Konstruktor greift auf global Settings zu,
 			// und liest dort die Layout-Configuration.
