@@ -67,7 +67,7 @@ namespace mxLaserDevice
 			switch (e.Id)
 			{
 				// tilt data
-				case 22:
+				case Commands.cmdInclinationId:
 					InvokeInclination(sender, e);
 					break;
 				// distance measurement
@@ -78,7 +78,7 @@ namespace mxLaserDevice
 					InvokeDistance(sender, e);
 					break;
 				// temperature measurement
-				case 40:
+				case Commands.cmdTemperatureId:
 					InvokeTemperature(sender, e);
 					break;
 				// raw data, too
@@ -280,9 +280,9 @@ namespace mxLaserDevice
 
 		public static String cmdDisconnect = "b";
 
-		public static String cmdGetSerialNumber = "GET/I/WI" + Convert.ToString(12);
+		public static String cmdGetSerialNumber = "GET/I/WI" + Convert.ToString(Commands.cmdSerialNumberId);
 
-		public static String cmdGetInstrumentType = "GET/I/WI" + Convert.ToString(13);
+		public static String cmdGetInstrumentType = "GET/I/WI" + Convert.ToString(Commands.cmdIdentificationId);
 
 		public static String cmdGetSoftwareVersion = "GET/I/WI" + Convert.ToString(Disto3DCommands.idSoftwareVersion);
 
@@ -370,8 +370,8 @@ namespace mxLaserDevice
 			WIItem[] ret = new WIItem[2];
 
 			//create identification items: serial number (12), instrument type (13)
-			ret[0] = new WIItem(12, Convert.ToString(SerialNumber));
-			ret[1] = new WIItem(13, Disto3DDeviceDiscover.DeviceName, InstrumentType, SoftwareVersion);
+			ret[0] = new WIItem(Commands.cmdSerialNumberId, Convert.ToString(SerialNumber));
+			ret[1] = new WIItem(Commands.cmdIdentificationId, Disto3DDeviceDiscover.DeviceName, InstrumentType, SoftwareVersion);
 
 			return ret;
 		}
@@ -422,12 +422,12 @@ namespace mxLaserDevice
 						switch (id)
 						{
 							// serial number
-							case 12:
+							case Commands.cmdSerialNumberId:
 								this.SerialNumber = int.Parse(value);
 								break;
 
 							// instrument type
-							case 13:
+							case Commands.cmdIdentificationId:
 								this.InstrumentType = value.TrimStart('0');
 								break;
 

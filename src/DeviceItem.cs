@@ -68,7 +68,7 @@ namespace mxLaserDevice
         {
             get
             {
-                return Values.ContainsKey(13);
+                return Values.ContainsKey(Commands.cmdIdentificationId);
             }
         }
         public bool Enabled
@@ -193,10 +193,10 @@ namespace mxLaserDevice
         {
             get
             {
-                if (!Values.ContainsKey(12))
+                if (!Values.ContainsKey(Commands.cmdSerialNumberId))
                     return resources.NN;
 
-                return (string)((object[])Values[12])[0];
+                return (string)((object[])Values[Commands.cmdSerialNumberId])[0];
             }
         }
 
@@ -204,10 +204,10 @@ namespace mxLaserDevice
         {
             get
             {
-                if (!Values.ContainsKey(13))
+                if (!Values.ContainsKey(Commands.cmdIdentificationId))
                     return resources.NN;
 
-                return (string)((object[])Values[13])[0];
+                return (string)((object[])Values[Commands.cmdIdentificationId])[0];
             }
         }
 
@@ -215,10 +215,10 @@ namespace mxLaserDevice
         {
             get
             {
-                if (!Values.ContainsKey(13))
+                if (!Values.ContainsKey(Commands.cmdIdentificationId))
                     return resources.NN;
 
-                return (string)((object[])Values[13])[1];
+                return (string)((object[])Values[Commands.cmdIdentificationId])[1];
             }
         }
 
@@ -226,10 +226,10 @@ namespace mxLaserDevice
         {
             get
             {
-                if (!Values.ContainsKey(13))
+                if (!Values.ContainsKey(Commands.cmdIdentificationId))
                     return resources.NN;
 
-                return (string)((object[])Values[13])[2];
+                return (string)((object[])Values[Commands.cmdIdentificationId])[2];
             }
         }
 
@@ -237,10 +237,10 @@ namespace mxLaserDevice
         {
             get
             {
-                if (!Values.ContainsKey(15))
+                if (!Values.ContainsKey(Commands.cmdDateOfProductionId))
                     return resources.NN;
 
-                return (string)((object[])Values[15])[0];
+                return (string)((object[])Values[Commands.cmdDateOfProductionId])[0];
             }
         }
 
@@ -405,10 +405,10 @@ namespace mxLaserDevice
                                 string val = rowdata.Substring(4);
                                 switch (id)
                                 {
-                                    case 31:
-                                    case 81:
-                                    case 82:
-                                    case 83:
+                                    case Disto3DCommands.idMeasureDistance:
+                                    case Disto3DCommands.idMeasureTargetEasting:
+                                    case Disto3DCommands.idMeasureTargetNorthing:
+                                    case Disto3DCommands.idMeasureTargetElevation:
                                         string unit = val.Substring(0, 2);
 
                                         string value = val.Substring(2);

@@ -26,22 +26,22 @@ namespace mxLaserDevice
 
         public bool IsDeviceIdentification
         {
-            get { return (_id == 13); }
+            get { return (_id == Commands.cmdIdentificationId); }
         }
 
         public bool IsDeviceType
         {
-            get { return (System.Array.IndexOf(new int[] { 12, 13, 14, 15 }, _id) != -1); }
+            get { return (System.Array.IndexOf(new int[] { Commands.cmdSerialNumberId, Commands.cmdIdentificationId, Commands.cmdBorderNumberRevisionId, Commands.cmdDateOfProductionId }, _id) != -1); }
         }
 
         public bool IsData
         {
-            get { return (System.Array.IndexOf(new int[] { 22, 31, 40 }, _id) != -1); }
+            get { return (System.Array.IndexOf(new int[] { Commands.cmdInclinationId, Commands.cmdDistanceId, Commands.cmdTemperatureId }, _id) != -1); }
         }
 
         public bool IsKeyCode
         {
-            get { return (System.Array.IndexOf(new int[] { 5000, 5001 }, _id) != -1); }
+            get { return (System.Array.IndexOf(new int[] { Commands.cmdKeyCodeId, Commands.cmdKeyCode2ndLayerId }, _id) != -1); }
         }
 
         public WIItem()
