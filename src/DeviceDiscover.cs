@@ -155,7 +155,7 @@ namespace mxLaserDevice
             {
                 if (devices != null)
                     return devices.PortNames;
-                return new string[] { }; ;
+                return new string[] { };
             }
         }
 
@@ -277,8 +277,7 @@ namespace mxLaserDevice
 
                 // preferred
                 List<string> jobs = new List<string>();
-                int count;
-                for (count = 0; count < section.PortNamesPreferred.Count; count++)
+                for (int count = 0; count < section.PortNamesPreferred.Count; count++)
                 {
                     jobs.Add(section.PortNamesPreferred[count].Name);
                 }

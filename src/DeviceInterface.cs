@@ -224,11 +224,10 @@ namespace mxLaserDevice
 			// Dieser Konstruktor greift auf global Settings zu,
 			// und liest dort die Layout-Configuration.
 			KeySendConfiguration conf = new KeySendConfiguration();
-			Dictionary<string, string> d = param;
-			if (!d.ContainsKey("device_value"))
-				d.Add("device_value", Convert.ToString(value));
+			if (!param.ContainsKey("device_value"))
+				param.Add("device_value", Convert.ToString(value));
 
-			keysendThread.push(conf, d);
+			keysendThread.push(conf, param);
 		}
 
 		public bool CanSendKey

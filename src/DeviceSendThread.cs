@@ -112,10 +112,9 @@ namespace mxLaserDevice
 		{
 			if (p != null && !string.IsNullOrEmpty(p.PortName))
 			{
-				int i;
 				lock (fifo_lock)
 				{
-					for (i = this.fifo.Count - 1; i >= 0; i--)
+					for (int i = this.fifo.Count - 1; i >= 0; i--)
 					{
 						if (this.fifo[i].p.PortName.Equals(p.PortName))
 						{
@@ -247,7 +246,7 @@ namespace mxLaserDevice
 				{
 					if (mxLaserSettings.Logger.IsDebugEnabled && fi.p != null)
 					{
-						mxLaserSettings.Logger.L.Debug("Sending command by fifo item to port " + (fi == null ? "NONE" : fi.p.PortName) + "...");
+						mxLaserSettings.Logger.L.Debug("Sending command by fifo item to port " + fi.p.PortName + "...");
 					}
 
 					if (this.onBeginSend != null)
@@ -255,14 +254,12 @@ namespace mxLaserDevice
 
 					try
 					{
-						PortCommand[] pcmds = fi.cmd;
-
 						if (mxLaserSettings.Logger.IsDebugEnabled)
 							mxLaserSettings.Logger.L.Debug("Connect port.");
 
 						if (mxLaserSettings.Logger.IsDebugEnabled)
 							mxLaserSettings.Logger.L.Debug("Loop commands.");
-						foreach (PortCommand pc in pcmds)
+						foreach (PortCommand pc in fi.cmd)
 						{
 							// split by delimiter iff defined (may be null or empty)
 							string[] strCmds = pc.cmd.Split(this.getDelimiter().ToCharArray());

@@ -9,12 +9,12 @@ namespace mxLaserDevice {
         public KeySendItemEventHandler onEndSend;
         public MessageEventHandler onMessage;
 
-        private bool _enableSendKey = (System.Convert.ToBoolean(mxLaserSettings.Settings.Base.Base["enable_sendkey"].Value));
+        private bool _enableSendKey = System.Convert.ToBoolean(mxLaserSettings.Settings.Base.Base["enable_sendkey"].Value);
         private bool _canSendKey = true;
 
         public bool EnableSendKey {
 			get => _enableSendKey;
-			set =>			_enableSendKey = value;
+			set => _enableSendKey = value;
 		}
 
         public bool CanSendKey {
@@ -144,11 +144,9 @@ namespace mxLaserDevice {
 						onBeginSend(this, new KeySendItemEventArgs(item));
 					lock (doSendLock) {
 						try {
-							try {
-								item.Send();
-							}
-							catch {
-							}
+							item.Send();
+						}
+						catch {
 						}
 						finally {
 							if (onEndSend != null)
