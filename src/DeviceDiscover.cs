@@ -28,7 +28,7 @@ namespace mxLaserDevice
         StringResources resources = null;
 
         bool deviceFound = false;
-        bool offlinedistofound;
+        bool distoFoundAtPort;
 
         public DeviceDiscover(StringResources resources)
         {
@@ -169,14 +169,14 @@ namespace mxLaserDevice
                 string data = port.ReadLine();
 
                 // parse data
-                WIItem[] wi = DeviceParse.ParseData(data);
+                WIItem[] wips = DeviceParse.ParseData(data);
 
                 DeviceItem item;
 
                 // process wi items
-                foreach (WIItem wi1 in wi)
+                foreach (WIItem wii in wips)
                 {
-                    if (wi1.Id != -1)
+                    if (wii.Id != -1)
                     {
                         // look for a device
                         item = devices.Device(port.PortName);
@@ -196,12 +196,12 @@ namespace mxLaserDevice
                             devices.Add(item);
 
                             // add startup items
-                            if (wi1.IsDeviceType)
-                                item.Add(wi1);
+                            if (wii.IsDeviceType)
+                                item.Add(wii);
                         }
 
                         // send ?
-                        if (wi1.IsDeviceIdentification)
+                        if (wii.IsDeviceIdentification)
                         {
                             // drop terminating events
                             port.DataReceived -= new SerialDataReceivedEventHandler(OnSerialDataReceived);
@@ -209,11 +209,11 @@ namespace mxLaserDevice
                             port.PinChanged -= new SerialPinChangedEventHandler(OnSerialPinChanged);
 
                             deviceFound = true;
-                            offlinedistofound = true;
+                            distoFoundAtPort = true;
 
                             // event
                             if (onIdentification != null)
-                                onIdentification(sender, new DiscoverEventArgs(port.PortName, (string)(wi1.Value[(int)Disto.DistoIdentity.NAME]), (string)(wi1.Value[(int)Disto.DistoIdentity.TYPE])));
+                                onIdentification(sender, new DiscoverEventArgs(port.PortName, (string)(wii.Value[(int)Disto.DistoIdentity.NAME]), (string)(wii.Value[(int)Disto.DistoIdentity.TYPE])));
 
                             // message
                             if (onMessage != null)
@@ -250,12 +250,12 @@ namespace mxLaserDevice
 
             ResetDevices();
             deviceFound = false;
-            bool stopafterfirstlasernotebook = false;
+            bool stopSearchAfterFirstLaser = false;
 
             try
             {
                 if (Settings.Base.Base["stop_search_after_first_laser"] != null)
-                    stopafterfirstlasernotebook = Convert.ToBoolean(Settings.Base.Base["stop_search_after_first_laser"].Value);
+                    stopSearchAfterFirstLaser = Convert.ToBoolean(Settings.Base.Base["stop_search_after_first_laser"].Value);
             }
             catch { }
 
@@ -312,12 +312,12 @@ namespace mxLaserDevice
                 // loop
                 foreach (string portname in jobs)
                 {
-                    offlinedistofound = false;
+                    distoFoundAtPort = false;
                     if (onMessage != null)
                         onMessage(this, new MessageEventArgs(portname, MessageEventArgs.MessageEventType.STATUS, "Identify device at port '" + portname + "'."));
                     
                     // device found ?
-                    if (deviceFound && stopafterfirstlasernotebook)
+                    if (deviceFound && stopSearchAfterFirstLaser)
                         break;
                     
                     // thread lock, because the identification is syncron anf after the event this thread ends
@@ -361,7 +361,7 @@ namespace mxLaserDevice
                             // close
                             port.Close();
                             
-                            if(!offlinedistofound)
+                            if(!distoFoundAtPort)
                             {
                                 // drop terminating events
                                 port.DataReceived -= new SerialDataReceivedEventHandler(OnSerialDataReceived);
@@ -394,9 +394,9 @@ namespace mxLaserDevice
                                             // add
                                             devices.Add(item);
                                                
-                                            foreach (WIItem wi1 in discover.GetIdentificationItems())
+                                            foreach (WIItem wii in discover.GetIdentificationItems())
                                             {
-                                                item.Add(wi1);
+                                                item.Add(wii);
                                             }
 
                                             // event
