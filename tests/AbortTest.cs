@@ -4,7 +4,7 @@ using Xunit;
 
 namespace mxLaserDevice.Tests
 {
-    // Job 12 under Mono: a program that aborts its DeviceInterface ends; its threads are foreground threads.
+    // Shutting down under Mono: a program that aborts its DeviceInterface ends; its threads are foreground threads.
     public class AbortTest
     {
         [Fact]

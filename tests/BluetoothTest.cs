@@ -5,7 +5,7 @@ using Xunit;
 
 namespace mxLaserDevice.Tests
 {
-    // Job 11 through MSStackInterface, against stubs/bthprops.c (libbthprops.cpl.so beside the tests).
+    // Bluetooth (Microsoft stack) through MSStackInterface, against stubs/bthprops.c (libbthprops.cpl.so beside the tests).
     public class BluetoothTest
     {
         [DllImport("libc.so.6")]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace mxLaserDevice.Tests
 {
-    // Job 10: device information from the WI 12-15 values, in StringResources' texts.
+    // Device information from the WI 12-15 values, in StringResources' texts.
     public class DeviceInfoTest
     {
         static DeviceItem Device(StringResources resources, params string[] lines)

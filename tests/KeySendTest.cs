@@ -5,7 +5,7 @@ using Xunit;
 
 namespace mxLaserDevice.Tests
 {
-    // Job 9 under Mono: measured values typed into the focused window (Xvfb and a window manager, see tests/run).
+    // Key send under Mono: measured values typed into the focused window (Xvfb and a window manager, see tests/run).
     public class KeySendTest
     {
         static string Typed(TextBox box)

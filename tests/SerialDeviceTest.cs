@@ -5,8 +5,9 @@ using Xunit;
 
 namespace mxLaserDevice.Tests
 {
-    // Jobs 1 to 8 against stubs/disto.py, through DeviceInterface as a host program joins it (.NET only: Mono raises no DataReceived).
-    public class SerialJobsTest
+    // Discovery, connection, measurements, keys, commands and monitoring against stubs/disto.py, through DeviceInterface
+    // as a host program joins it (.NET only: Mono raises no DataReceived).
+    public class SerialDeviceTest
     {
         [Fact]
         public void DiscoversDistoAndStopsAfterTheFirst()
