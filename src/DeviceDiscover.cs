@@ -171,15 +171,13 @@ namespace mxLaserDevice
                 // parse data
                 WIItem[] wips = DeviceParse.ParseData(data);
 
-                DeviceItem item;
-
                 // process wi items
                 foreach (WIItem wii in wips)
                 {
                     if (wii.Id != -1)
                     {
                         // look for a device
-                        item = devices.Device(port.PortName);
+                        DeviceItem item = devices.Device(port.PortName);
 
                         // exists ?
                         if (item == null)

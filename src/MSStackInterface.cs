@@ -77,7 +77,7 @@ namespace mxLaserDevice
 
             if (bdi.name.StartsWith("DISTO"))
             {
-                int Error = 0;
+                int Error = ERROR_SUCCESS;
 
                 if (!bdi.authenticated)
                 {

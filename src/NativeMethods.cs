@@ -15,10 +15,7 @@ namespace mxLaserDevice
 
         override protected bool ReleaseHandle()
         {
-            bool fSucceeded = NativeMethods.BluetoothUnregisterAuthentication(base.handle);
-            int hrError = Marshal.GetLastWin32Error();
-
-            return fSucceeded;
+            return NativeMethods.BluetoothUnregisterAuthentication(base.handle);
         }
 
         internal void SetObjectToKeepAlive(object objectToKeepAlive)
